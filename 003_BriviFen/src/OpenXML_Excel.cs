@@ -248,8 +248,8 @@ namespace BriviFen
                 wsComponents.Columns(1, 1).Hide();
                 workbook.SaveAs(FileName);
                 Program.MainForm.txtStatus.Text += TemplateData.Templates.Count.ToString() + " Templates written to spreadsheet\r\n";
-                Program.MainForm.txtStatus.Text += (PointCount - 1).ToString() + " Template Points written to spreadsheet\r\n";
-                Program.MainForm.txtStatus.Text += (ComponentCount - 1).ToString() + " Template Components written to spreadsheet\r\n";
+                Program.MainForm.txtStatus.Text += (PointCount - TemplateData.Templates.Count).ToString() + " Template Points written to spreadsheet\r\n";
+                Program.MainForm.txtStatus.Text += (ComponentCount - TemplateData.Templates.Count).ToString() + " Template Components written to spreadsheet\r\n";
                 Program.MainForm.txtStatus.Text += (PointNameCount - 1).ToString() + " Point Names written to spreadsheet\r\n";
             }
             catch (Exception ex)
