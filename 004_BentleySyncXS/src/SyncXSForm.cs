@@ -7,7 +7,7 @@ using System.Diagnostics;
 using System.Reflection;
 using Bentley.MicroStation.InteropServices;
 using Bentley.Interop.MicroStationDGN;
-using Bentley.General;
+using Point3d = Bentley.Interop.MicroStationDGN.Point3d;
 using Bentley.MicroStation.WinForms;
 using Bentley.InRoads.Sdk;
 using Bentley.InRoads.Sdk.CrossSection;
@@ -685,9 +685,9 @@ namespace Bentley.SyncXS
                 if (tXS.VerticalScale != sXS.VerticalScale)
                 {
                   // Height is taken from the bottom of the window. With elevation 105, bottom 100,
-                  // source scale 10 and target scale 5, Y gains 5 × (10 − 5) = 25 on top of the
+                  // source scale 10 and target scale 5, Y gains 5 × (5 − 10) = −25 on top of the
                   // origin shift.
-                  MoveDistance.Y = OriginOffset.Y + (Elt.Elevation - sXS.BottomElevation) * (sXS.VerticalScale - tXS.VerticalScale);
+                  MoveDistance.Y = OriginOffset.Y + (Elt.Elevation - sXS.BottomElevation) * (tXS.VerticalScale - sXS.VerticalScale);
                 }
                 NewElt.Move(ref MoveDistance);
                 // Rewrite commits the moved copy to the design file.

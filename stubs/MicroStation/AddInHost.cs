@@ -73,7 +73,7 @@ namespace HostStandIn
                     }
                     catch (TargetInvocationException ex)
                     {
-                        throw ex.InnerException;
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     }
                     return;
                 }
@@ -115,6 +115,14 @@ namespace HostStandIn
             foreach (AddIn addIn in AddIns.ToArray())
             {
                 addIn.RaiseModelActivated();
+            }
+        }
+
+        internal static void RaiseNewDesignFile(AddIn.NewDesignFileEventArgs.When whenCode)
+        {
+            foreach (AddIn addIn in AddIns.ToArray())
+            {
+                addIn.RaiseNewDesignFile(whenCode);
             }
         }
     }

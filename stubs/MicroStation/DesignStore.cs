@@ -19,10 +19,15 @@ namespace HostStandIn
             get { return Document.Root; }
         }
 
+        /// <summary>
+        /// Opens the design file; loaded add-ins hear of the new file before and after.
+        /// </summary>
         public static void Open(string fileName)
         {
+            AddInHost.RaiseNewDesignFile(Bentley.MicroStation.AddIn.NewDesignFileEventArgs.When.Before);
             FileName = Path.GetFullPath(fileName);
             Document = XDocument.Load(FileName);
+            AddInHost.RaiseNewDesignFile(Bentley.MicroStation.AddIn.NewDesignFileEventArgs.When.After);
         }
 
         public static void Save()
