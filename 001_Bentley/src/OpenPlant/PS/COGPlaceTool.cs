@@ -181,9 +181,9 @@ namespace Bentley.OpenPlant.PS
         public int GetModelCOG(Bentley.Ustn.DgnModelRef* modelRef, NPOI.HSSF.UserModel.HSSFSheet sh)
         {
             int status = 32768;
-            mdlModelRef_getCache(modelRef);
+            Module1.mdlModelRef_getCache(modelRef);
 
-            Bentley.ECObjects.XML.SearchPathSchemaFileLocater pLocater = new Bentley.ECObjects.XML.SearchPathSchemaFileLocater(Bentley.Internal.MicroStation.Interop.MdlConfigVar.GetExpandedConfigVar("COGTOOL_EXCEL"), false, false);
+            Bentley.ECObjects.XML.SearchPathSchemaFileLocater pLocater = new Bentley.ECObjects.XML.SearchPathSchemaFileLocater(System.IO.Path.GetDirectoryName(Bentley.Internal.MicroStation.Interop.MdlConfigVar.GetExpandedConfigVar("COGTOOL_EXCEL")), false, false);
 
             // The locater searches the folder named by COGTOOL_EXCEL. It is added only when it is
             // not already reported as registered.
@@ -204,7 +204,7 @@ namespace Bentley.OpenPlant.PS
             {
                 Bentley.ECSystem.Session.ECSession session = Bentley.ECSystem.Session.SessionManager.CreateSession();
                 Bentley.ECSystem.Repository.RepositoryConnectionService connectionService = Bentley.ECSystem.Repository.RepositoryConnectionServiceFactory.GetService();
-                Bentley.ECSystem.Repository.RepositoryConnection connection = connectionService.Open(session, Bentley.DGNECPlugin.Constants.PluginID, location, null, GetConnectionParameters());
+                Bentley.ECSystem.Repository.RepositoryConnection connection = connectionService.Open(session, Bentley.DGNECPlugin.Constants.PluginID, location, null, Module1.tp());
 
                 Bentley.EC.Persistence.Query.ECQuery pQuery = new Bentley.EC.Persistence.Query.ECQuery();
                 pQuery.AddSearchClass(m_cogSchema.GetClass("COG"), true);
@@ -252,13 +252,13 @@ namespace Bentley.OpenPlant.PS
                     row1.CreateCell(0).SetCellValue("COG");
                     row1.CreateCell(1).SetCellValue(pInstance.ClassDefinition.Name);
                     row1.CreateCell(2).SetCellValue(m_Weight);
-                    row1.GetCell(2).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                    row1.GetCell(2).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                     row1.CreateCell(3).SetCellValue(m_locX);
-                    row1.GetCell(3).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                    row1.GetCell(3).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                     row1.CreateCell(4).SetCellValue(m_locY);
-                    row1.GetCell(4).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                    row1.GetCell(4).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                     row1.CreateCell(5).SetCellValue(m_locZ);
-                    row1.GetCell(5).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                    row1.GetCell(5).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                 }
 
                 connectionService.Close(connection, null);

@@ -25,7 +25,7 @@ namespace Bentley.OpenPlant.PS
                        base(mdlDesc)
         { }
 
-        public override sealed Int32 Run(String[] commandLine)
+        protected override sealed Int32 Run(String[] commandLine)
         {
             pApp = this;
             return 0;

@@ -34,7 +34,7 @@ namespace Bentley.OpenPlant.PS
 			itemTypesTolook.Add("PIPING_REDUCER");
 
 			// Built over the active model, not over pDgnFileName, which only reaches Populate.
-			ModelInstances ecModel = new ModelInstances(mdlModelRef_getActive(), itemTypesTolook, 1);
+			ModelInstances ecModel = new ModelInstances(Module1.mdlModelRef_getActive(), itemTypesTolook, 1);
 
 			m_ecModel = ecModel;
 			ecModel.Populate(pDgnFileName, progress);

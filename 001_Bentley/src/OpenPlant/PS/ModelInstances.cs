@@ -5,17 +5,14 @@ using System.Xml;
 using System.Windows.Forms;
 
 using Bentley.MicroStation;
-using Bentley.MicroStationDGN;
 using DGNECPlugin = Bentley.DGNECPlugin;
 using Bentley.ECObjects.XMLSerialization;
 using Bentley.Serialization;
 
 using Bentley.EC.Persistence;
 using Bentley.EC.Persistence.Query;
-using Bentley.EC.Persistence.Operators;
 using Bentley.ECObjects.Schema;
 using Bentley.ECObjects.Instance;
-using Bentley.ECObjects.Constants;
 using Bentley.ECObjects;
 
 using Bentley.ECSystem;
@@ -25,8 +22,6 @@ using Bentley.Collections;
 
 using Bentley.ECXAttributes;
 using Bentley.Ustn;
-using Bentley.Ustn.ECObjects;
-using Bentley.ECObjects.Navigation;
 using System.Xml.Serialization;
 using System.IO;
 using Bentley.Internal.MicroStation.Elements;
