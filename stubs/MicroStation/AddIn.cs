@@ -95,20 +95,16 @@ namespace Bentley.MicroStation.InteropServices
 namespace Bentley.MicroStation.WinForms
 {
     /// <summary>
-    /// A plain form; attaching records the add-in that owns it.
+    /// A plain form; the host keeps no list of attached forms.
     /// </summary>
     public class Adapter : Form
     {
-        public AddIn AttachedAddIn { get; private set; }
-
         public void AttachAsTopLevelForm(AddIn addIn, bool persistent)
         {
-            AttachedAddIn = addIn;
         }
 
         public void DetachFromMicroStation()
         {
-            AttachedAddIn = null;
         }
     }
 }

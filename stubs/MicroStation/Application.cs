@@ -29,10 +29,7 @@ namespace Bentley.Interop.MicroStationDGN
 
     public enum MsdDrawingMode
     {
-        msdDrawingModeNormal = 0,
-        msdDrawingModeErase = 1,
-        msdDrawingModeHilite = 2,
-        msdDrawingModeTemporary = 3
+        msdDrawingModeNormal = 0
     }
 
     /// <summary>
@@ -103,7 +100,6 @@ namespace Bentley.Interop.MicroStationDGN
     public class CommandState
     {
         public IPrimitiveCommandEvents Primitive { get; private set; }
-        public bool AccuSnapEnabled { get; private set; }
 
         public void StartPrimitive(IPrimitiveCommandEvents primitive, bool unused)
         {
@@ -112,7 +108,6 @@ namespace Bentley.Interop.MicroStationDGN
                 Primitive.Cleanup();
             }
             Primitive = primitive;
-            AccuSnapEnabled = false;
             primitive.Start();
         }
 
@@ -123,13 +118,11 @@ namespace Bentley.Interop.MicroStationDGN
                 Primitive.Cleanup();
             }
             Primitive = null;
-            AccuSnapEnabled = false;
             Console.WriteLine("Command: Default");
         }
 
         public void EnableAccuSnap()
         {
-            AccuSnapEnabled = true;
             Console.WriteLine("AccuSnap: on");
         }
 
@@ -190,11 +183,6 @@ namespace Bentley.Interop.MicroStationDGN
         public string Path
         {
             get { return System.IO.Path.GetDirectoryName(DesignStore.FileName); }
-        }
-
-        public string FullName
-        {
-            get { return DesignStore.FileName; }
         }
 
         public ModelReferences Models
@@ -285,11 +273,6 @@ namespace Bentley.Interop.MicroStationDGN
         {
             m_index++;
             return m_index < m_elements.Count;
-        }
-
-        public void Reset()
-        {
-            m_index = -1;
         }
 
         public Element[] BuildArrayFromContents()
