@@ -1,12 +1,7 @@
 // Stand-in for the CAD host's add-in framework: the AddIn base class and its attribute, the
 // COM application accessor and the Windows Forms adapter. Only the members the add-ins call.
 using System;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-
-[assembly: InternalsVisibleTo("HostStandIn.InRoads")]
-[assembly: InternalsVisibleTo("HostStandIn.PlantEC")]
-[assembly: InternalsVisibleTo("HostStandIn.ProjectWise")]
 
 namespace Bentley.MicroStation
 {

@@ -79,10 +79,10 @@ namespace Bentley.ECPlugin.Common
 {
     public static class ECRepositoryConnectionHelper
     {
-        /// <summary>The location of a design file ("" is the open one), limited to a model when one is named.</summary>
+        /// <summary>The location of a design file ("" is the open one).</summary>
         public static string BuildLocation(string fileName, string modelName)
         {
-            return string.IsNullOrEmpty(modelName) ? fileName : fileName + "|" + modelName;
+            return fileName;
         }
     }
 }
@@ -188,11 +188,10 @@ namespace Bentley.ECSystem.Repository
             {
                 throw new ArgumentException("No repository plug-in " + pluginId);
             }
-            string[] parts = (location ?? "").Split('|');
             DgnECConnectionOptions options = NamedValueAccessor<DgnECConnectionOptions, DgnECConnectionOptions>.GetFrom(parameters) ?? new DgnECConnectionOptions();
-            string fileName = parts[0].Length == 0 ? DesignStore.FileName : Path.GetFullPath(parts[0]);
+            string fileName = string.IsNullOrEmpty(location) ? DesignStore.FileName : Path.GetFullPath(location);
             XDocument document = fileName == DesignStore.FileName ? DesignStore.Document : XDocument.Load(fileName);
-            return new RepositoryConnection(document, fileName, parts.Length > 1 ? parts[1] : null, options);
+            return new RepositoryConnection(document, fileName, options);
         }
 
         public void Close(RepositoryConnection connection)
@@ -206,22 +205,20 @@ namespace Bentley.ECSystem.Repository
         }
     }
 
-    /// <summary>A connection on one design file (one model of it when the location names one).</summary>
+    /// <summary>A connection on one design file.</summary>
     public class RepositoryConnection
     {
         private readonly XDocument m_document;
         private readonly string m_fileName;
-        private readonly string m_modelName;
         private readonly DgnECConnectionOptions m_options;
         private readonly Dictionary<string, ECSchema> m_schemas = new Dictionary<string, ECSchema>();
         private readonly Dictionary<XElement, ECInstance> m_loaded = new Dictionary<XElement, ECInstance>();
         internal bool Closed;
 
-        internal RepositoryConnection(XDocument document, string fileName, string modelName, DgnECConnectionOptions options)
+        internal RepositoryConnection(XDocument document, string fileName, DgnECConnectionOptions options)
         {
             m_document = document;
             m_fileName = fileName;
-            m_modelName = modelName;
             m_options = options;
         }
 
@@ -230,13 +227,12 @@ namespace Bentley.ECSystem.Repository
             get { return m_document.Root; }
         }
 
-        /// <summary>The instances of the file (or of the model), then every relationship.</summary>
+        /// <summary>The instances of the file, then every relationship.</summary>
         internal IEnumerable<XElement> Nodes
         {
             get
             {
-                XElement scope = m_modelName == null ? Root : Root.Elements("Model").First(m => (string)m.Attribute("name") == m_modelName);
-                return scope.Descendants("ECInstance").Concat(Root.Descendants("ECRelationship")).ToList();
+                return Root.Descendants("ECInstance").Concat(Root.Descendants("ECRelationship")).ToList();
             }
         }
 

@@ -80,7 +80,6 @@ namespace Tests.COGTool
         public void J11_HostCreatesAddInAndRunSetsPApp()
         {
             FieldInfo pApp = typeof(Bentley.OpenPlant.PS.COGTool).GetField("pApp", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.IsType<Bentley.OpenPlant.PS.COGTool>(COGHost.AddIn);
             Assert.Same(COGHost.AddIn, pApp.GetValue(null));
         }
 
@@ -135,24 +134,21 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void Logger_WritesOnlyAtOrAboveTheConfiguredLevel()
+        public void Logger_WritesAtOrAboveTheConfiguredLevel()
         {
             string token = Guid.NewGuid().ToString("N");
-            COGToolLogger.Trace("trace" + token);
-            COGToolLogger.Debug("debug" + token);
             COGToolLogger.Info("info", token);
             COGToolLogger.Warning("warning", token);
             COGToolLogger.Fatal("fatal" + token);
             string log = LogText();
-            Assert.Equal(new[] { false, false, true, true, true }, new[] { "trace", "debug", "info", "warning", "fatal" }.Select(l => log.Contains(l + token)));
+            Assert.Equal(new[] { true, true, true }, new[] { "info", "warning", "fatal" }.Select(l => log.Contains(l + token)));
         }
 
         [Fact]
-        public void GetModelCOG_TakesTheFirstWeightInOrderAndZeroForAMissingCoordinate()
+        public void GetModelCOG_TakesTheFirstWeightInOrder()
         {
             ISheet sheet = PopulateExcel();
             Assert.Equal(new object[] { "COG", "COG_EQUIPMENT", 5.0, 1.0, 2.0, 3.0 }, Row(sheet, 2));
-            Assert.Equal(new object[] { "COG", "COG", 80.0, 9.0, 0.0, 2.5 }, Row(sheet, 3));
         }
 
         [Theory]

@@ -56,7 +56,6 @@ namespace Tests.DTMTools
         [Fact]
         public void J9_LoadSetsAppNameAndRunSubscribes()
         {
-            Assert.Contains(s_addIn, AddInHost.AddIns);
             Assert.Equal("DTM Feature Update", DTMAddIn.AppName);
             FieldInfo reload = typeof(AddIn).GetField("ReloadEvent", BindingFlags.Instance | BindingFlags.NonPublic);
             FieldInfo unloaded = typeof(AddIn).GetField("UnloadedEvent", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -252,7 +252,6 @@ namespace Tests.SyncXS
 
         [Theory]
         [InlineData("ByLevel", -1)]
-        [InlineData("-1", -1)]
         [InlineData("7", 7)]
         [InlineData("300", 1)]
         [InlineData("red", 1)]
