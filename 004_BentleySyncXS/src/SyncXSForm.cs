@@ -328,7 +328,6 @@ namespace Bentley.SyncXS
         mainDialog.AttachAsTopLevelForm(addIn, false);
       }
 
-      addIn.ModelChangedEvent += SyncXSAddIn.MainForm.ModelChangedHandler;
       mainDialog.Show();
 
       mainDialog.mAddIn = addIn;
@@ -339,8 +338,8 @@ namespace Bentley.SyncXS
       // Repeated calls do nothing once the field is cleared, and clearing it lets ShowForm build a
       // fresh form next time.
       if (null == mainDialog) return;
-      mainDialog.MyDetach();
       mainDialog.Close();
+      mainDialog.MyDetach();
       mainDialog = null;
     }
 

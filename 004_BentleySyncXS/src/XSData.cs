@@ -1088,7 +1088,7 @@ namespace Bentley.SyncXS
                SyncXSAddIn.ComApp.ActiveSettings.LineWeight = LineWeight();
             // Text settings are applied only when a font name is set. A font that can't be found
             // keeps the active font, while height, width and justification are still applied.
-            if (FontName != "")
+            if (!string.IsNullOrEmpty(FontName))
                {
                BM.Font foundFont = Font();
                if (foundFont != null)

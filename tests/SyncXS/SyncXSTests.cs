@@ -39,8 +39,6 @@ namespace Tests.SyncXS
             {
                 SyncXSForm.mainDialog.Close();
             }
-            // ShowForm subscribes the form each time it is shown and nothing unsubscribes it.
-            typeof(AddIn).GetField("ModelChangedEvent", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s_addIn, null);
             Directory.Delete(m_dir, true);
         }
 
@@ -179,6 +177,10 @@ namespace Tests.SyncXS
             BE.Settings settings = SyncXSAddIn.ComApp.ActiveSettings;
             Assert.Equal(new object[] { "Ditch", -1, "Dashed", 4, 3.0, BE.MsdTextJustification.msdTextJustificationRightTop },
                 new object[] { settings.Level.Name, settings.Color, settings.LineStyle.Name, settings.LineWeight, settings.TextStyle.Height, settings.TextStyle.Justification });
+            // Read from XML without a font, the symbology leaves the active text settings alone.
+            Symbology.FromXmlNode(new XmlDocument { InnerXml = "<Sym levelName=\"Label\" />" }.DocumentElement).SetActive();
+            Assert.Equal(new object[] { "Label", 3.0, BE.MsdTextJustification.msdTextJustificationRightTop },
+                new object[] { settings.Level.Name, settings.TextStyle.Height, settings.TextStyle.Justification });
 
             symbology.TextStyleName = "";
             Assert.Equal("", (string)DesignStore.Root.Element("ActiveSettings").Attribute("textStyle"));
