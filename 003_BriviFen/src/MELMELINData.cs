@@ -160,7 +160,7 @@ namespace BriviFen
                 var workbook = new ClosedXML.Excel.XLWorkbook(SourceFileName);
                 // The sheets are read by position: 1 info, 2 templates, 3 points, 4 components, 5
                 // point names.
-                if (workbook.Worksheets.Count() < 4)
+                if (workbook.Worksheets.Count() < 5)
                 {
                     throw new InvalidDataException("Invalid Template Data Excel file (too few worksheets)");
                 }
@@ -263,9 +263,9 @@ namespace BriviFen
             }
             catch (Exception ex)
             {
-                // Errors here are only reported, so the caller can receive an object holding
-                // whatever was read before the failure.
-                Program.MainForm.txtStatus.Text += "Error reading Template Data from Excel file: " + ex.Message + "\r\n";
+                // Row errors are reported above; a workbook that can't be read reaches the caller,
+                // so nothing is merged from it.
+                throw new InvalidDataException("Error reading Template Data from Excel file: " + ex.Message);
             }
         }
 
@@ -734,6 +734,7 @@ namespace BriviFen
                 throw new FileNotFoundException("MELMELIN File not found: " + MelmelinFileName);
             }
             // Counters are cleared so the report describes this merge only.
+            _UpdatedTemplates = 0;
             _UpdatedTmplCmps = 0;
             _UpdatedTmplPnts = 0;
             _UpdatedPntNames = 0;
@@ -873,10 +874,11 @@ namespace BriviFen
                     catch (Exception ex)
                     {
                         Program.MainForm.txtStatus.Text += "Error writing to MELMELIN file: " + ex.Message + "\r\n";
+                        return;
                     }
                 }
-                // These counts are reported even when writing failed, and then reflect the edits
-                // made before the failure.
+                // These counts are reported only once the side file is written; a failed write
+                // returns above and leaves the original file in place.
                 Program.MainForm.txtStatus.Text += "Templates Modified: " + _UpdatedTemplates + "\r\n";
                 Program.MainForm.txtStatus.Text += "Template Points Modified: " + _UpdatedTmplPnts + "\r\n";
                 Program.MainForm.txtStatus.Text += "Template Components Modified: " + _UpdatedTmplCmps + "\r\n";

@@ -174,13 +174,13 @@ namespace BriviFen
                 if (PointCount > 1)
                 {
                     // Lock the Template ID, Template Path, Template Name, Point name and Constraint 1 type and Constraint 2 type cells for each template point (row)
-                    IXLRange rngLock = wsPoints.Range(2, 1, PointCount - 1, 4);
+                    IXLRange rngLock = wsPoints.Range(2, 1, PointCount, 4);
                     rngLock.Style.Protection.SetLocked(true);
-                    rngLock = wsPoints.Range(2, 5, PointCount - 1, 16);
+                    rngLock = wsPoints.Range(2, 5, PointCount, 16);
                     rngLock.Style.Protection.SetLocked(false);
-                    rngLock = wsPoints.Range(2, 11, PointCount - 1, 11);
+                    rngLock = wsPoints.Range(2, 11, PointCount, 11);
                     rngLock.Style.Protection.SetLocked(true);
-                    rngLock = wsPoints.Range(2, 14, PointCount - 1, 14);
+                    rngLock = wsPoints.Range(2, 14, PointCount, 14);
                     rngLock.Style.Protection.SetLocked(true);
                 }
 
@@ -191,17 +191,17 @@ namespace BriviFen
                     wsComponents.Cell(ComponentCount + 11, 1).Value = "FALSE";
                     IXLRange ValidationList2 = wsComponents.Range(ComponentCount + 10, 1, ComponentCount + 11, 1);
                     // Set the TRUE/FALSE dropdown for the "Exclude from Top/Bot Mesh" and Close Shape" columns
-                    IXLRange ConstraintToggleDropdown = wsComponents.Range(2, 9, ComponentCount - 1, 9);
+                    IXLRange ConstraintToggleDropdown = wsComponents.Range(2, 9, ComponentCount, 9);
                     ConstraintToggleDropdown.SetDataValidation().List(ValidationList2, true);
-                    ConstraintToggleDropdown = wsComponents.Range(2, 11, ComponentCount - 1, 11);
+                    ConstraintToggleDropdown = wsComponents.Range(2, 11, ComponentCount, 11);
                     ConstraintToggleDropdown.SetDataValidation().List(ValidationList2, true);
                     // Lock the Template ID, Template Path, Template Name and Component Name for each template component (row)
-                    IXLRange rngLock = wsComponents.Range(2, 1, ComponentCount - 1, 11);
+                    IXLRange rngLock = wsComponents.Range(2, 1, ComponentCount, 11);
                     rngLock.Style.Protection.SetLocked(false);
-                    rngLock = wsComponents.Range(2, 1, ComponentCount - 1, 4);
+                    rngLock = wsComponents.Range(2, 1, ComponentCount, 4);
                     rngLock.Style.Protection.SetLocked(true);
                     // Lock the Component Type for each template component (row)
-                    rngLock = wsComponents.Range(2, 10, ComponentCount - 1, 10);
+                    rngLock = wsComponents.Range(2, 10, ComponentCount, 10);
                     rngLock.Style.Protection.SetLocked(true);
                     // For End Condition components set the "Close Shape" cell to locked
                     for (int i = 0; i < EndConditionsList.Count; i++)
@@ -255,7 +255,7 @@ namespace BriviFen
             catch (Exception ex)
             {
                 Program.MainForm.txtStatus.Text += "Error creating spreadsheet: " + ex.Message + "\r\n";
-                return true;
+                return false;
             }
             return true;
         }

@@ -446,14 +446,13 @@ namespace BriviFen
                     {
                         try
                         {
-                            // A component that fails to parse is dropped without any status
-                            // message.
+                            // A bad component is logged and skipped, as a bad point is.
                             TemplateComponent newComponent = new TemplateComponent(componentNode);
                             Components.Add(newComponent);
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            Program.MainForm.txtStatus.Text = Program.MainForm.txtStatus.Text + ex.Message + "\r\n";
                         }
                     }
                 }

@@ -91,6 +91,10 @@ namespace Tests.BriviFen
             Assert.Contains("Templates Modified: 0\r\nTemplate Points Modified: 1\r\nTemplate Components Modified: 0\r\n" +
                 "Point Names Modified: 1\r\nPoint Names Removed: 1\r\nPoint Names Added: 1\r\n", Status);
             Assert.True(!Status.Contains("Error"), Status);
+
+            // A value that stops the merge leaves the library as it was.
+            Assert.Equal(XDocument.Load(Library()).ToString(), RoundTrip(wb => wb.Worksheet(3).Cell(3, 10).Value = "").ToString());
+            Assert.Contains("Error writing to MELMELIN file: ", Status);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Tests.BriviFen
             Assert.Equal("S F  12L", p.FeatureName + " " + p.OverrideName + " " + p.SuperFlag + " " +
                 string.Concat(p.Constraints.Select(c => c.Value + c.ParaLabel)));
             Assert.Equal("C", t.Components.Single().Name + t.Components[0].OverrideName + t.Components[0].Description);
-            Assert.Equal("Invalid Template Point Constraint Node under Template Point P\r\nInvalid Template Point Node\r\n", Status);
+            Assert.Equal("Invalid Template Point Constraint Node under Template Point P\r\nInvalid Template Point Node\r\nInvalid Template Component Node\r\n", Status);
         }
 
         [Fact]
@@ -96,7 +96,6 @@ namespace Tests.BriviFen
                 ws.Cell(4, 3).Value = "z";
                 wb.SaveAs(xlsx);
                 wb.Worksheet(1).Delete();
-                wb.Worksheet(1).Delete();
                 wb.SaveAs(small);
             }
             MELMELINData data = new MELMELINData(xlsx, true);
@@ -108,8 +107,11 @@ namespace Tests.BriviFen
             Assert.Equal("Q", data.PointList.Single().Name);
             Assert.Equal("Error adding Point Name from row 2: Invalid Point Name row, no Point Name\r\n", Status);
 
-            new MELMELINData(small, true);
+            // A workbook that can't be read leaves the library as it was.
+            string lib = Library();
+            Program.MainForm.ImportFromExcel(small, lib);
             Assert.EndsWith("Error reading Template Data from Excel file: Invalid Template Data Excel file (too few worksheets)\r\n", Status);
+            Assert.Equal(File.ReadAllText(Library()), File.ReadAllText(lib));
         }
 
         [Fact]
