@@ -54,8 +54,9 @@ namespace Bentley
                 // Stored before traversal because the delegate reads it for every instance; null
                 // collects every type.
                 m_reqTypename = reqTypeName;
+                m_instanceList = new ECInstanceList();
 
-                // With no element nothing is traversed and the list is returned as it stands.
+                // With no element nothing is traversed and the list is returned empty.
                 if (null != m_element)
                 {
                     Bentley.ECXAttributes.ECXAttributes.Traverse (this.MyTraverseDelegate, this.m_element, this.m_instanceList);

@@ -95,6 +95,12 @@ namespace Tests.COGTool
             string json = null;
             ArrayList equipment = model.Populate(FileName, "Empty", ref json, 0);
             Assert.Equal(new[] { "eq1", "eq2" }, equipment.Cast<IECInstance>().Select(i => i.InstanceId));
+
+            // A model without the plant schema populates nothing.
+            COGHost.Open("cog.xml");
+            model = new ModelInstances(Module1.mdlModelRef_getActive(), new List<string> { "EQUIPMENT" }, 1);
+            model.Populate(FileName, new Progress());
+            Assert.Empty(model.GetInstances("EQUIPMENT"));
         }
 
         [Fact]
@@ -106,6 +112,8 @@ namespace Tests.COGTool
             ArrayList found = new ModelInstances(Module1.mdlModelRef_getActive(), "EQUIPMENT", 0).Populate(FileName, queryFile, ref json, 1);
             Assert.Equal(new[] { "eq1", "eq2" }, found.Cast<IECInstance>().Select(i => i.InstanceId));
             Assert.Equal(File.ReadAllText(queryFile), json);
+            // By query name the folder must carry a drive; without one no query is run.
+            Assert.Null(new ModelInstances(Module1.mdlModelRef_getActive(), "EQUIPMENT", 0).Populate(FileName, "equipment", ref json, 0));
         }
 
         [Theory]

@@ -175,8 +175,8 @@ namespace Bentley.OpenPlant.PS
         #endregion
 
         /// <summary>
-        /// Writes one sheet row per COG instance. The return value is 32768 on every path, success
-        /// included, so it does not tell whether rows were written.
+        /// Writes one sheet row per COG instance. Returns 32768 for success, also when there is no
+        /// CenterOfGravity schema, and 0 when a repository step throws.
         /// </summary>
         public int GetModelCOG(Bentley.Ustn.DgnModelRef* modelRef, NPOI.HSSF.UserModel.HSSFSheet sh)
         {
@@ -265,7 +265,7 @@ namespace Bentley.OpenPlant.PS
             }
             catch (System.Exception)
             {
-                status = 32768;
+                status = 0;
             }
             return status;
         }

@@ -133,15 +133,15 @@ namespace Bentley.OpenPlant.PS
 											type = ret[mappedName.ToUpper()].Type.Name;
 											if ("string" == type)
 											{
-												ret[mappedName].StringValue = navVal;
+												ret[mappedName.ToUpper()].StringValue = navVal;
 											}
 											else if ("double" == type)
 											{
-												ret[mappedName].DoubleValue = Convert.ToDouble(navVal);
+												ret[mappedName.ToUpper()].DoubleValue = Convert.ToDouble(navVal);
 											}
 											else if ("int" == type)
 											{
-												ret[mappedName].IntValue = Convert.ToInt32(navVal);
+												ret[mappedName.ToUpper()].IntValue = Convert.ToInt32(navVal);
 											}
 										}
 										catch (System.Exception ex)

@@ -168,7 +168,7 @@ namespace Bentley.OpenPlant.PS
             if (name.Equals("Empty"))
             {
                 ecQuery = GetECQueryForEquipment(repository);
-                if (null == ecQuery) return null;
+                if (null == ecQuery) { connectionService.Close(repository); return null; }
             }
             else
             {
@@ -183,10 +183,11 @@ namespace Bentley.OpenPlant.PS
                     if (string.IsNullOrEmpty(path))
                     {
                         MessageBox.Show("Error! Undefined config variable OPM_COGTool_QUERYPATH", "Error");
+                        connectionService.Close(repository);
                         return null;
                     }
                     // With fromFile 0 the folder must contain a drive separator to be used;
-                    // otherwise ecQuery stays null and is handed to ExecuteQuery as is.
+                    // otherwise ecQuery stays null and no query is run.
                     if (path.Contains(@":\") || 0 != fromFile)
                     {
                         if ( !string.IsNullOrEmpty(path) && 0 == fromFile)
@@ -209,8 +210,10 @@ namespace Bentley.OpenPlant.PS
                 catch (System.Exception e)
                 {
                     MessageBox.Show("Error! Query file " + name + " not found.", e.Message);
+                    connectionService.Close(repository);
                     return null;
                 }
+                if (null == ecQuery) { connectionService.Close(repository); return null; }
             }
             QueryResults results = PersistenceServiceFactory.GetService().ExecuteQuery(repository, ecQuery, 1);
             int numberOfResults = results.Count;
@@ -243,7 +246,7 @@ namespace Bentley.OpenPlant.PS
                 rc = connectionService.Open(ecSession, DGNECPlugin.Constants.PluginID, pDgnFileName, null, GetExtendedParameters());
             } catch (System.Exception ex) {
                 COGToolLogger.Error("Failed to read schema of input file: ", ex.Message);
-                return;
+                throw;
             }
     
             progress.ReportProgressStage(0.1);
@@ -255,8 +258,8 @@ namespace Bentley.OpenPlant.PS
             PersistenceService service = PersistenceServiceFactory.GetService();
             QueryResults results = service.ExecuteQuery(rc, search, 1);
 
-            // Read after GetECQuery, which assigns m_schema; calling it earlier would dereference
-            // a null schema.
+            // Read after GetECQuery, which assigns m_schema; without a Bentley_Plant schema it is
+            // null.
             IECClass ifcRoot = GetECClass("TAGGED_ITEM");
 
             progress.ReportProgressStage(0.2);
@@ -514,7 +517,7 @@ namespace Bentley.OpenPlant.PS
 
         public IECClass GetECClass(string className)
         {
-            IECClass ecClass = m_schema.GetClass(className);
+            IECClass ecClass = null == m_schema ? null : m_schema.GetClass(className);
             return ecClass;
         }
 
