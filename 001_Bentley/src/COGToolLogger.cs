@@ -23,7 +23,7 @@ namespace Bentley
         {
             m_LogProvider = new Log4netProvider(Assembly.GetExecutingAssembly().Location + ".log.xml");
             LoggerConfig.registerLogInterface(m_LogProvider);
-            Boolean bResult = m_LogProvider.createLogger("COGTool", out m_Context);
+            m_LogProvider.createLogger("COGTool", out m_Context);
             m_severityLevel = 0;
             // Checks run from the highest severity down, so the last enabled one wins and the
             // stored level is the lowest enabled severity: with Info and above enabled, the level

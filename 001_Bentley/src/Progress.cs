@@ -37,11 +37,9 @@ namespace Bentley
 
         private int UpdateCompletionBar(sbyte* pLastMessage, double percent)
         {
-            guidialog* pProgess = m_pProgess;
-
-            if (null != pProgess)
+            if (null != m_pProgess)
             {
-                Module1.mdlDialog_updateCompletionBar(pProgess, m_pLastMessage, (int)percent);
+                Module1.mdlDialog_updateCompletionBar(m_pProgess, m_pLastMessage, (int)percent);
             }
 
             return 0;

@@ -37,10 +37,10 @@ namespace Bentley.OpenPlant.PS
 
         /// <summary>
         /// Return codes of CreateCOGList: SUCCESS when the records were read, ERROR when the config
-        /// variable is missing or any repository step throws.
+        /// variable is missing or any repository step throws. COGPopulateExcel returns the same codes.
         /// </summary>
-        const int SUCCESS = 32768;
-        const int ERROR = 0;
+        internal const int SUCCESS = 32768;
+        internal const int ERROR = 0;
 
         public COGAggregatePlaceTool(Element ed)
         {
@@ -63,7 +63,6 @@ namespace Bentley.OpenPlant.PS
         {
             Module1.mdlModelRef_getCache(p);
 
-            int ret = SUCCESS;
             string excelDir = Internal.MicroStation.Interop.MdlConfigVar.GetExpandedConfigVar("COGTOOL_EXCEL");
 
             // The variable names a file, and only its folder is used as the schema search path.
@@ -92,15 +91,14 @@ namespace Bentley.OpenPlant.PS
             try
             {
                 ECSession session = SessionManager.CreateSession();
-                RepositoryConnectionService s_repositoryConnectionService;
-                s_repositoryConnectionService = RepositoryConnectionServiceFactory.GetService();
-                RepositoryConnection m_repositoryConnection = s_repositoryConnectionService.Open(session, Constants.PluginID, projectLocation, null, Module1.tp());
+                RepositoryConnectionService connectionService = RepositoryConnectionServiceFactory.GetService();
+                RepositoryConnection connection = connectionService.Open(session, Constants.PluginID, projectLocation, null, Module1.tp());
 
                 ECQuery query = new ECQuery();
                 query.AddSearchClass(m_cogSchema.GetClass("COG"), true);
                 query.SelectClause.SelectAllProperties = true;
                 //Load instances based on the ECQuery
-                QueryResults queryResults = Bentley.EC.Persistence.PersistenceServiceFactory.GetService().ExecuteQuery(m_repositoryConnection, query, 1, LoadModifiers.None, null);
+                QueryResults queryResults = Bentley.EC.Persistence.PersistenceServiceFactory.GetService().ExecuteQuery(connection, query, 1, LoadModifiers.None, null);
 
                 // ElementsInAllPages walks every result page, not just the first.
                 foreach (IECInstance instance in queryResults.ElementsInAllPages)
@@ -108,7 +106,7 @@ namespace Bentley.OpenPlant.PS
                     this.m_pCOGList.Add(instance);
                 }
                 
-                s_repositoryConnectionService.Close(m_repositoryConnection, null);
+                connectionService.Close(connection, null);
 
             }
             catch(Exception ex)
@@ -117,7 +115,7 @@ namespace Bentley.OpenPlant.PS
                 return ERROR;
             }
 
-            return ret;
+            return SUCCESS;
         }
 
         public virtual void Start()

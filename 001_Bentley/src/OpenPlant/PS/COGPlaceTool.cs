@@ -63,8 +63,7 @@ namespace Bentley.OpenPlant.PS
         public Bentley.ECObjects.Instance.IECInstance GetRootInstance(msElementDescr* p, string s)
         {
             // This tool never resolves a root instance; the result is always null.
-            Bentley.ECObjects.Instance.IECInstance baseInstance = null;
-            return baseInstance;
+            return null;
         }
 
         #region IPrimitiveCommandEvents Members
@@ -180,7 +179,7 @@ namespace Bentley.OpenPlant.PS
         /// </summary>
         public int GetModelCOG(Bentley.Ustn.DgnModelRef* modelRef, NPOI.HSSF.UserModel.HSSFSheet sh)
         {
-            int status = 32768;
+            int status = COGAggregatePlaceTool.SUCCESS;
             Module1.mdlModelRef_getCache(modelRef);
 
             Bentley.ECObjects.XML.SearchPathSchemaFileLocater pLocater = new Bentley.ECObjects.XML.SearchPathSchemaFileLocater(System.IO.Path.GetDirectoryName(Bentley.Internal.MicroStation.Interop.MdlConfigVar.GetExpandedConfigVar("COGTOOL_EXCEL")), false, false);
@@ -195,7 +194,7 @@ namespace Bentley.OpenPlant.PS
             // Without the CenterOfGravity schema nothing is queried and the sheet is left
             // untouched.
             if (null == m_cogSchema)
-                return 32768;
+                return COGAggregatePlaceTool.SUCCESS;
 
             string location = Bentley.ECPlugin.Common.ECRepositoryConnectionHelper.BuildLocation("", "");
             // Any exception in this block is swallowed. Rows already written stay in the sheet and
@@ -218,32 +217,32 @@ namespace Bentley.OpenPlant.PS
 
                 foreach (Bentley.ECObjects.Instance.IECInstance pInstance in pResults.ElementsInAllPages)
                 {
-                    double m_Weight = 0, m_locX = 0, m_locY = 0, m_locZ = 0;
+                    double weight = 0, locX = 0, locY = 0, locZ = 0;
 
                     // The first weight property present wins, in this order. For example, an
                     // instance with both WEIGHT and TOTAL_WEIGHT exports WEIGHT. With none of them
                     // the weight is 0.
                     if (pInstance.FindPropertyValue("DRY_WEIGHT", false, false, false) != null)
-                        m_Weight = pInstance["DRY_WEIGHT"].DoubleValue;
+                        weight = pInstance["DRY_WEIGHT"].DoubleValue;
                     else if (pInstance.FindPropertyValue("WEIGHT", false, false, false) != null)
-                        m_Weight = pInstance["WEIGHT"].DoubleValue;
+                        weight = pInstance["WEIGHT"].DoubleValue;
                     else if (pInstance.FindPropertyValue("WEIGHTBYGROSSVOLUME", false, false, false) != null)
-                        m_Weight = pInstance["WEIGHTBYGROSSVOLUME"].DoubleValue;
+                        weight = pInstance["WEIGHTBYGROSSVOLUME"].DoubleValue;
                     else if (pInstance.FindPropertyValue("WEIGHTBYNETVOLUME", false, false, false) != null)
-                        m_Weight = pInstance["WEIGHTBYNETVOLUME"].DoubleValue;
+                        weight = pInstance["WEIGHTBYNETVOLUME"].DoubleValue;
                     else if (pInstance.FindPropertyValue("TOTAL_WEIGHT", false, false, false) != null)
-                        m_Weight = pInstance["TOTAL_WEIGHT"].DoubleValue;
+                        weight = pInstance["TOTAL_WEIGHT"].DoubleValue;
                     else if (pInstance.FindPropertyValue("Weight", false, false, false) != null)
-                        m_Weight = pInstance["Weight"].DoubleValue;
+                        weight = pInstance["Weight"].DoubleValue;
 
                     // Each coordinate is read on its own. A missing one is written as 0 while the
                     // others keep their values.
                     if (pInstance.FindPropertyValue("LOCATIONX", false, false, false) != null)
-                        m_locX = pInstance["LOCATIONX"].DoubleValue;
+                        locX = pInstance["LOCATIONX"].DoubleValue;
                     if (pInstance.FindPropertyValue("LOCATIONY", false, false, false) != null)
-                        m_locY = pInstance["LOCATIONY"].DoubleValue;
+                        locY = pInstance["LOCATIONY"].DoubleValue;
                     if (pInstance.FindPropertyValue("LOCATIONZ", false, false, false) != null)
-                        m_locZ = pInstance["LOCATIONZ"].DoubleValue;
+                        locZ = pInstance["LOCATIONZ"].DoubleValue;
 
                     // Columns are: 0 the literal COG, 1 the instance's class name, 2 weight, 3 to
                     // 5 X, Y and Z.
@@ -251,13 +250,13 @@ namespace Bentley.OpenPlant.PS
                     count++;
                     row1.CreateCell(0).SetCellValue("COG");
                     row1.CreateCell(1).SetCellValue(pInstance.ClassDefinition.Name);
-                    row1.CreateCell(2).SetCellValue(m_Weight);
+                    row1.CreateCell(2).SetCellValue(weight);
                     row1.GetCell(2).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
-                    row1.CreateCell(3).SetCellValue(m_locX);
+                    row1.CreateCell(3).SetCellValue(locX);
                     row1.GetCell(3).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
-                    row1.CreateCell(4).SetCellValue(m_locY);
+                    row1.CreateCell(4).SetCellValue(locY);
                     row1.GetCell(4).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
-                    row1.CreateCell(5).SetCellValue(m_locZ);
+                    row1.CreateCell(5).SetCellValue(locZ);
                     row1.GetCell(5).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                 }
 
@@ -265,7 +264,7 @@ namespace Bentley.OpenPlant.PS
             }
             catch (System.Exception)
             {
-                status = 0;
+                status = COGAggregatePlaceTool.ERROR;
             }
             return status;
         }

@@ -17,7 +17,7 @@ namespace Bentley.OpenPlant.PS
             if (String.IsNullOrEmpty(excelFile))
             {
                 MessageBox.Show("Error! Undefined config variable COGTOOL_EXCEL", "Error");
-                return 0;
+                return COGAggregatePlaceTool.ERROR;
             }
 
             HSSFWorkbook wb = new HSSFWorkbook();

@@ -1,7 +1,6 @@
 using Bentley.MicroStation;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MicroStation.InteropServices;
-using Bentley.OpenPlant.PS;
 
 namespace Bentley.OpenPlant.PS
 {
@@ -28,7 +27,7 @@ namespace Bentley.OpenPlant.PS
                 elements.BuildArrayFromContents();
                 if (elements.MoveNext())
                 {
-                    element = (Element)elements.Current;
+                    element = elements.Current;
                 }
             }
 
@@ -46,7 +45,7 @@ namespace Bentley.OpenPlant.PS
                 elements.BuildArrayFromContents();
                 if (elements.MoveNext())
                 {
-                    element = (Element)elements.Current;
+                    element = elements.Current;
                 }
             }
 
@@ -71,7 +70,7 @@ namespace Bentley.OpenPlant.PS
                 elements.BuildArrayFromContents();
                 if (elements.MoveNext())
                 {
-                    element = (Element)elements.Current;
+                    element = elements.Current;
                 }
             }
 

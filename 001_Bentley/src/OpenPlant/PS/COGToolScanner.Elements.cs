@@ -15,7 +15,7 @@ namespace Bentley.OpenPlant.PS
 			int found = 0;
 			for (int i = 0; i < elements.Count; i++)
 			{
-				progress.ReportProgressStage((double)i / (double)elements.Count);
+				progress.ReportProgressStage((double)i / elements.Count);
 				if (null != GetRootInstance((msElementDescr*)elements[i], null))
 					found++;
 			}

@@ -34,10 +34,8 @@ namespace Bentley.OpenPlant.PS
 			itemTypesTolook.Add("PIPING_REDUCER");
 
 			// Built over the active model, not over pDgnFileName, which only reaches Populate.
-			ModelInstances ecModel = new ModelInstances(Module1.mdlModelRef_getActive(), itemTypesTolook, 1);
-
-			m_ecModel = ecModel;
-			ecModel.Populate(pDgnFileName, progress);
+			m_ecModel = new ModelInstances(Module1.mdlModelRef_getActive(), itemTypesTolook, 1);
+			m_ecModel.Populate(pDgnFileName, progress);
 		}
 
 		private void ReleaseManagedResources()
@@ -54,8 +52,6 @@ namespace Bentley.OpenPlant.PS
 			Bentley.ECObjects.Instance.IECInstance baseInstance = GetInstanceFromElementDescr(p, s);
 			if (null != baseInstance)
 			{
-				string name;
-				name = baseInstance.ClassDefinition.Name;
 				if (null != baseInstance.FindPropertyValue("GUID", false, false, false))
 				{
 					// When a GUID is present, the model's instance for that GUID replaces the one
@@ -72,7 +68,6 @@ namespace Bentley.OpenPlant.PS
 		/// </summary>
 		public Bentley.ECObjects.Instance.IECInstance CopyInstanceData(Bentley.ECObjects.Schema.IECSchema pOPSchema, Bentley.ECObjects.Instance.IECInstance pNavigatorInstance, string className, Dictionary<string, string> xmp_kvp)
 		{
-			bool m_bClassifyPipingComponents = true;
 			Bentley.ECObjects.Instance.IECInstance ret, appP;
 			string mappedName = null;
 			if (null != pOPSchema && null != pNavigatorInstance && null != xmp_kvp)
@@ -84,7 +79,7 @@ namespace Bentley.OpenPlant.PS
 					ret = pOPClass.CreateInstance();
 					// This holds only for classes derived from PIPING_COMPONENT. EC_CLASS_NAME is
 					// set only where the class has that property.
-					if (m_bClassifyPipingComponents == ret.ClassDefinition.Is(ret.ClassDefinition.Schema.GetClass("PIPING_COMPONENT") ) )
+					if (ret.ClassDefinition.Is(ret.ClassDefinition.Schema.GetClass("PIPING_COMPONENT")))
 					{
 						if (null != ret.FindPropertyValue("EC_CLASS_NAME", false, false, false))
 						{
@@ -203,7 +198,6 @@ namespace Bentley.OpenPlant.PS
 						opKVKey = null;
 						Bentley.ECObjects.Schema.IECProperty navProp = null;
 						Bentley.ECObjects.Schema.IECProperty opProp = null;
-						navProp = null; opProp = null;
 
 						//Check if a Special Property.
 						xmp_kvp.TryGetValue(navKVKey, out opKVKey);

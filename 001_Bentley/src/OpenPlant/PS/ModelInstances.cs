@@ -105,8 +105,7 @@ namespace Bentley.OpenPlant.PS
                 // Put very simple example here by operating on the WHOLE model
                 DgnModelRef* modelRef = Module1.mdlModelRef_getActive();
                 DgnCache* cache = Module1.mdlModelRef_getCache(modelRef);
-                IntPtr nint = new IntPtr(cache);
-                m_schema = Bentley.ECXAttributes.ECXAttributes.LocateSchema(nint, true, "Bentley_Plant", 6, 0, SchemaMatchType.Latest);
+                m_schema = Bentley.ECXAttributes.ECXAttributes.LocateSchema(new IntPtr(cache), true, "Bentley_Plant", 6, 0, SchemaMatchType.Latest);
                 if (null != m_schema)
                 {
                     // Each requested name goes straight to GetClass; a name the schema does not
@@ -140,11 +139,10 @@ namespace Bentley.OpenPlant.PS
             query.SelectClause.SelectAllProperties = true;
 
             // Also, add the neighbors as well
-            uint neighborCount = m_neighborCount;
             // A neighborCount of 0 leaves related instances out; otherwise they are selected up to
             // that depth.
-            if (neighborCount > 0)
-                QueryHelper.SelectAllRelatedInstances(query, connection, true, (int)neighborCount);
+            if (m_neighborCount > 0)
+                QueryHelper.SelectAllRelatedInstances(query, connection, true, (int)m_neighborCount);
 
             return query;
         }
@@ -155,8 +153,8 @@ namespace Bentley.OpenPlant.PS
             System.Collections.ArrayList resultArray = new System.Collections.ArrayList();
             ECSession ecSession = SessionManager.CreateSession();
             RepositoryConnectionService connectionService = RepositoryConnectionServiceFactory.GetService();
-            DGNECPlugin.DgnECConnectionOptions connection = new DGNECPlugin.DgnECConnectionOptions();
-            connection.DiscoverComponentTypes = DGNECPlugin.DiscoverComponentTypesOptions.ScanForSchemasStoredInTheFile;
+            DGNECPlugin.DgnECConnectionOptions connectionOptions = new DGNECPlugin.DgnECConnectionOptions();
+            connectionOptions.DiscoverComponentTypes = DGNECPlugin.DiscoverComponentTypesOptions.ScanForSchemasStoredInTheFile;
             // Open the connection to the file.
             RepositoryConnection repository = connectionService.Open(ecSession, DGNECPlugin.Constants.PluginID, pDgnFileName, null, GetExtendedParameters());
             // Replaces any schema previously found through GetECQuery; only this path uses the
@@ -216,7 +214,6 @@ namespace Bentley.OpenPlant.PS
                 if (null == ecQuery) { connectionService.Close(repository); return null; }
             }
             QueryResults results = PersistenceServiceFactory.GetService().ExecuteQuery(repository, ecQuery, 1);
-            int numberOfResults = results.Count;
 
             foreach (IECInstance eci in results.ElementsInAllPages)
             {
@@ -274,8 +271,7 @@ namespace Bentley.OpenPlant.PS
                 // Query results fill the 0.2..1.0 band of the progress bar; for example, item 50
                 // of 200 reports 50/200 * 0.8 + 0.2 = 0.4. With zero results the loop body never
                 // runs, so the division never executes.
-                double pct = ((double)iResult / (double)resultCount) * 0.8 + 0.2;
-                progress.ReportProgressStage(pct);
+                progress.ReportProgressStage((double)iResult / resultCount * 0.8 + 0.2);
                 iResult++;
                 RegisterInstance(ecInstance, ifcRoot, changeSet, rc);
             }
@@ -304,8 +300,6 @@ namespace Bentley.OpenPlant.PS
             ECQuery search = GetECQueryForRel(rc);
             QueryResults results = service.ExecuteQuery(rc, search, 1);
 
-            int count = results.Count;
-
             foreach (IECInstance ecInstance in results.ElementsInAllPages)
             {
                 m_relInstances.Add(ecInstance);
@@ -324,16 +318,14 @@ namespace Bentley.OpenPlant.PS
         /// </summary>
         public IECInstance GetReference(IECInstance ecInstance, string relname)
         {
-            IECInstance pInst;
             string relname2 = "_" + relname;
             foreach (IECRelationshipInstance rel in ecInstance.GetRelationshipInstances())
             {
                 // Only relationships that start at ecInstance count; incoming ones are skipped.
                 if (ecInstance.InstanceId == rel.Source.InstanceId
-                    && -1 != ((IECNamedValueContainer)rel).ClassDefinition.Name.IndexOf(relname2))
+                    && -1 != rel.ClassDefinition.Name.IndexOf(relname2))
                 {
-                    pInst = InstanceFromInstanceId(rel.Target.InstanceId);
-                    return pInst;
+                    return InstanceFromInstanceId(rel.Target.InstanceId);
                 }
             }
             return null;
@@ -350,23 +342,19 @@ namespace Bentley.OpenPlant.PS
                 list = new List<IECInstance>();
             else
                 list = null;
-            IECInstance pInst;
             string relname2 = "_" + relname;
             foreach (IECRelationshipInstance rel in ecInstance.GetRelationshipInstances())
             {
                 if (ecInstance.InstanceId == rel.Source.InstanceId
-                    && -1 != ((IECNamedValueContainer)rel).ClassDefinition.Name.IndexOf(relname2))
+                    && -1 != rel.ClassDefinition.Name.IndexOf(relname2))
                 {
-                    bool funk = false;
                     // For ONE, the result is a single target taken from the first match whose
                     // class is in InclusiveClasses; matches outside that list are skipped. If none
                     // qualify, the result is the empty or null list.
-                    if (CARDNALITY.ONE == car) funk = true;
-
-                    if (funk)
+                    if (CARDNALITY.ONE == car)
                     {
                         foreach (string cls in COGToolECClassExtender.COGToolECClassExtender.InclusiveClasses)
-                            if (cls == ((IECNamedValueContainer)rel).ClassDefinition.Name)
+                            if (cls == rel.ClassDefinition.Name)
                                 return new List<IECInstance> { rel.Target };
                         continue;
                     }
@@ -376,13 +364,12 @@ namespace Bentley.OpenPlant.PS
                         // class appears in ExclusiveClasses.
                         bool excluded = false;
                         foreach (string cls in COGToolECClassExtender.COGToolECClassExtender.ExclusiveClasses)
-                            if (cls == ((IECNamedValueContainer)rel).ClassDefinition.Name)
+                            if (cls == rel.ClassDefinition.Name)
                                 excluded = true;
                         if (excluded)
                             continue;
                     }
-                    pInst = rel.Target;
-                    if(list!=null) list.Add(pInst);
+                    if(list!=null) list.Add(rel.Target);
                 }
             }
             return list;
@@ -478,7 +465,6 @@ namespace Bentley.OpenPlant.PS
         {
             Dictionary<string, List<IECInstance>> index = null;
             List<IECInstance> inner = null;
-            index = null;
 
             if (null != name && null != typeName)
             {
@@ -517,8 +503,7 @@ namespace Bentley.OpenPlant.PS
 
         public IECClass GetECClass(string className)
         {
-            IECClass ecClass = null == m_schema ? null : m_schema.GetClass(className);
-            return ecClass;
+            return null == m_schema ? null : m_schema.GetClass(className);
         }
 
         public IECInstance InstanceFromInstanceId(string ecInstanceId)
@@ -563,8 +548,7 @@ namespace Bentley.OpenPlant.PS
                 {
                     DgnModelRef* modelRef = Module1.mdlModelRef_getActive();
                     DgnCache* cache = Module1.mdlModelRef_getCache(modelRef);
-                    IntPtr nint = new IntPtr(cache);
-                    m_schema = Bentley.ECXAttributes.ECXAttributes.LocateSchema(nint, true, "Bentley_Plant", 6, 0, SchemaMatchType.Latest);
+                    m_schema = Bentley.ECXAttributes.ECXAttributes.LocateSchema(new IntPtr(cache), true, "Bentley_Plant", 6, 0, SchemaMatchType.Latest);
                 }
                 if (null != m_schema)
                 {
@@ -583,9 +567,8 @@ namespace Bentley.OpenPlant.PS
             query.SelectClause.SelectAllProperties = true;
 
             // Also, add the neighbors as well
-            uint neighborCount = m_neighborCount;
-            if (neighborCount > 0)
-                QueryHelper.SelectAllRelatedInstances(query, connection, true, (int)neighborCount);
+            if (m_neighborCount > 0)
+                QueryHelper.SelectAllRelatedInstances(query, connection, true, (int)m_neighborCount);
 
             return query;
         }
