@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MicroStation; 
-using PWWintoPW = PWWrapper;
 using Bentley.MicroStation.InteropServices;
 
 

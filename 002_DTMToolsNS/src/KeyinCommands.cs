@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using BentleyWork = Bentley.InRoads.Sdk;
 using Bentley.InRoads.Sdk.Dtm;
 using MSUtilities = Bentley.MicroStation.InteropServices.Utilities;
-using PWWintoPW = PWWrapper;
 
 namespace DTMTools_NS
 {
@@ -175,7 +174,7 @@ namespace DTMTools_NS
             {
                  // ProjectWise is tried only when the configured path is not a local file and the
                  // client initialises with a live connection.
-                 if (PWWrapper.aaApi_Initialize(0) && !PWWintoPW.aaApi_IsConnectionLost())
+                 if (PWWrapper.aaApi_Initialize(0) && !PWWrapper.aaApi_IsConnectionLost())
                  {
                      int lProjectId = 0;
                      int lDocumentId = 0;
