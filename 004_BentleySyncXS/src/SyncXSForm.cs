@@ -260,7 +260,7 @@ namespace Bentley.SyncXS
 
       // These subscriptions are removed in SyncXSForm_FormClosing so the handlers stop touching
       // the form after it closes.
-      SyncXSAddIn.MyAddin.NewDesignFileEvent += DesignFileChangedHandler; ;
+      SyncXSAddIn.MyAddin.NewDesignFileEvent += DesignFileChangedHandler;
       SyncXSAddIn.MyAddin.ModelChangedEvent += ModelChangedHandler;
       UpdateModelList();
 

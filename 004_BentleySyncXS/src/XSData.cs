@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using BE = Bentley.Interop.MicroStationDGN;
-using BAI = Bentley.MicroStation.AddIn;
-using BM = Bentley.Interop.MicroStationDGN;
 
 namespace Bentley.SyncXS
    {
@@ -33,7 +31,6 @@ namespace Bentley.SyncXS
       public void AddInOrder (KeyPoint NewKeyPoint)
          {
          bool Inserted = false;
-         Inserted = false;
          for (int i = 0; i < this.List.Count; i++)
             {
             if (((KeyPoint)this.List[i]).Offset - NewKeyPoint.Offset >= 0.001
@@ -45,7 +42,7 @@ namespace Bentley.SyncXS
                this.List.Insert(i, NewKeyPoint);
                Inserted = true;
                break;
-               };
+               }
             }
          if (!Inserted)
             {
@@ -999,16 +996,16 @@ namespace Bentley.SyncXS
             }
          else
             {
-            int leightWeight = Bentley.MicroStation.InteropServices.Utilities.ComApp.ActiveSettings.LineWeight;
-            if (int.TryParse(LineWeightName, out leightWeight))
+            int lineWeight = Bentley.MicroStation.InteropServices.Utilities.ComApp.ActiveSettings.LineWeight;
+            if (int.TryParse(LineWeightName, out lineWeight))
                {
-               if (leightWeight < -1 || leightWeight > 255)
+               if (lineWeight < -1 || lineWeight > 255)
                   {
                   return SyncXSAddIn.ComApp.ActiveSettings.LineWeight;
                   }
                else
                   {
-                  return leightWeight;
+                  return lineWeight;
                   }
                }
             else
@@ -1021,14 +1018,14 @@ namespace Bentley.SyncXS
       /// <summary>
       /// Return the matching MicroStation font from the active DesignFile
       /// </summary>
-      public BM.Font Font()
+      public BE.Font Font()
          {
-         BM.Font foundFont = null;
+         BE.Font foundFont = null;
          try
             {
             // Only TrueType fonts are searched. A missing font falls back to the active text
             // style's font; an exception returns null.
-            foundFont = SyncXSAddIn.ComApp.ActiveDesignFile.Fonts.Find(BM.MsdFontType.msdFontTypeTrueType, FontName, null);
+            foundFont = SyncXSAddIn.ComApp.ActiveDesignFile.Fonts.Find(BE.MsdFontType.msdFontTypeTrueType, FontName, null);
             if (foundFont == null)
                {
                foundFont = SyncXSAddIn.ComApp.ActiveSettings.TextStyle.Font;
@@ -1090,7 +1087,7 @@ namespace Bentley.SyncXS
             // keeps the active font, while height, width and justification are still applied.
             if (!string.IsNullOrEmpty(FontName))
                {
-               BM.Font foundFont = Font();
+               BE.Font foundFont = Font();
                if (foundFont != null)
                   {
                   SyncXSAddIn.ComApp.ActiveSettings.TextStyle.let_Font(foundFont);
