@@ -155,10 +155,10 @@ namespace BriviFen
                 int PointNameCount = 1;
                 for (int k = 0; k < TemplateData.PointList.Count; k++)
                 {
-                    PointListEntry W = TemplateData.PointList[k];
+                    PointListEntry PLE = TemplateData.PointList[k];
                     PointNameCount++;
-                    wsNames.Cell(PointNameCount, 1).Value = W.Name;
-                    wsNames.Cell(PointNameCount, 2).Value = W.Style;
+                    wsNames.Cell(PointNameCount, 1).Value = PLE.Name;
+                    wsNames.Cell(PointNameCount, 2).Value = PLE.Style;
                 }
                 if (TemplateData.Templates.Count > 0)
                 {
