@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using BriviFen;
 using ClosedXML.Excel;
 using Xunit;
-using static Tests.BriviFen.JobTests;
+using static Tests.BriviFen.MainFormTests;
 
 namespace Tests.BriviFen
 {

@@ -77,21 +77,21 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J11_HostCreatesAddInAndRunSetsPApp()
+        public void HostCreatesAddInAndRunSetsPApp()
         {
             FieldInfo pApp = typeof(Bentley.OpenPlant.PS.COGTool).GetField("pApp", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Same(COGHost.AddIn, pApp.GetValue(null));
         }
 
         [Fact]
-        public void J12_PlaceCOGAcceptsOnlyElementsWithInstancesAndResetEnds()
+        public void PlaceCOGAcceptsOnlyElementsWithInstancesAndResetEnds()
         {
             string output = COGHost.Keyins("COGTOOL PLACECOG", "identify 5", "identify 3", "reset");
             Assert.Equal("Command: Place COG\nPrompt: Give a DataPoint\nAccuSnap: on\nElement 5 not accepted\nElement 3 accepted\nCommand: Default\n", output);
         }
 
         [Fact]
-        public unsafe void J13_PlaceAggregateCOGAcceptsEveryElementAndCreateCOGListAppends()
+        public unsafe void PlaceAggregateCOGAcceptsEveryElementAndCreateCOGListAppends()
         {
             string output = COGHost.Keyins("COGTOOL PLACEAGGREGATECOG", "identify 5", "reset");
             Assert.Equal("Command: Place Aggregate COG\nPrompt: Accept / Reject\nAccuSnap: on\nElement 5 accepted\nCommand: Default\n", output);
@@ -102,7 +102,7 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J14_PopulateExcelWritesOneRowPerCOGFromRow1()
+        public void PopulateExcelWritesOneRowPerCOGFromRow1()
         {
             ISheet sheet = PopulateExcel();
             Assert.Null(sheet.GetRow(0));
@@ -111,7 +111,7 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J15_FromExcelAcceptsEveryElementAndResetEnds()
+        public void FromExcelAcceptsEveryElementAndResetEnds()
         {
             string output = COGHost.Keyins("COGTOOL FROMEXCEL", "identify 5", "reset");
             Assert.Equal("Command: Place Aggregate COG\nPrompt: Accept / Reject\nAccuSnap: on\nElement 5 accepted\nCommand: Default\n", output);
@@ -126,7 +126,7 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J16_LoggerWritesThroughLog4netConfiguredBesideTheAddIn()
+        public void LoggerWritesThroughLog4netConfiguredBesideTheAddIn()
         {
             string token = Guid.NewGuid().ToString("N");
             COGToolLogger.Error("Failed: ", token);

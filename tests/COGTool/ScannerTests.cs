@@ -47,7 +47,7 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J18_ScannerStampsAndFindsEachInstanceByItsNewGuid()
+        public void ScannerStampsAndFindsEachInstanceByItsNewGuid()
         {
             COGToolScanner scanner = new COGToolScanner(FileName, new Progress(), null);
             Assert.Equal(6, scanner.ScanWorkDgnDeep(Module1.mdlModelRef_getActive(), new Progress()));
@@ -80,7 +80,7 @@ namespace Tests.COGTool
         }
 
         [Fact]
-        public void J19_ModelInstancesPopulatesAndLooksUp()
+        public void ModelInstancesPopulatesAndLooksUp()
         {
             ModelInstances model = Populated();
             IECInstance eq1 = model.InstanceFromInstanceId("eq1");

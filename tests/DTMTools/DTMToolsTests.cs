@@ -54,7 +54,7 @@ namespace Tests.DTMTools
         }
 
         [Fact]
-        public void J9_LoadSetsAppNameAndRunSubscribes()
+        public void LoadSetsAppNameAndRunSubscribes()
         {
             Assert.Equal("DTM Feature Update", DTMAddIn.AppName);
             FieldInfo reload = typeof(AddIn).GetField("ReloadEvent", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -64,7 +64,7 @@ namespace Tests.DTMTools
         }
 
         [Fact]
-        public void J10_StartUpdatesFeaturesFromDefaultXinFile()
+        public void StartUpdatesFeaturesFromDefaultXinFile()
         {
             List<string> messages = Update(Path.Combine(s_data, "features.xin"));
 

@@ -76,7 +76,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J4_KeyinShowsCaptionTargetSourceAndLevels()
+        public void KeyinShowsCaptionTargetSourceAndLevels()
         {
             SyncXSForm form = Show();
 
@@ -90,7 +90,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J5_NoSourceOrNoLevelStops()
+        public void NoSourceOrNoLevelStops()
         {
             SyncXSForm form = Show();
             form.cboSourceModel.SelectedIndex = 0;
@@ -107,7 +107,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J5_ProcessCopiesCheckedLevelsKeepingElevationInTargetWindow()
+        public void ProcessCopiesCheckedLevelsKeepingElevationInTargetWindow()
         {
             SyncXSForm form = Show();
             Get<CheckedListBox>(form, "chlLevels").SetItemChecked(1, true);
@@ -134,7 +134,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J6_ModelActivationNewFileAndRangeFields()
+        public void ModelActivationNewFileAndRangeFields()
         {
             SyncXSForm form = Show();
 
@@ -162,7 +162,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J7_TextStyleByNameFromActiveAndSetActive()
+        public void TextStyleByNameFromActiveAndSetActive()
         {
             Symbology symbology = new Symbology { TextStyleName = "Label" };
             Assert.Equal("Label", (string)DesignStore.Root.Element("ActiveSettings").Attribute("textStyle"));
@@ -188,7 +188,7 @@ namespace Tests.SyncXS
         }
 
         [Fact]
-        public void J8_KeyPointsOrderSortAndGuid()
+        public void KeyPointsOrderSortAndGuid()
         {
             KeyPoints points = new KeyPoints();
             points.AddInOrder(Point("a", 10, "L", 0));

@@ -10,9 +10,9 @@ using Xunit;
 namespace Tests.BriviFen
 {
     [Collection("BriviFen")]
-    public class JobTests
+    public class MainFormTests
     {
-        public JobTests()
+        public MainFormTests()
         {
             Program.MainForm = new MainForm();
         }
@@ -46,7 +46,7 @@ namespace Tests.BriviFen
             doc.Descendants(element).SingleOrDefault(e => (string)e.Attribute("name") == name);
 
         [Fact]
-        public void J1_MainWindowHasReadOnlyMultilineStatusBox()
+        public void MainWindowHasReadOnlyMultilineStatusBox()
         {
             TextBox box = Program.MainForm.txtStatus;
             Assert.Contains(box, Program.MainForm.Controls.Cast<Control>());
@@ -54,7 +54,7 @@ namespace Tests.BriviFen
         }
 
         [Fact]
-        public void J2_ExportWritesFiveSheetsAndCounts_NonLibraryShowsError()
+        public void ExportWritesFiveSheetsAndCounts_NonLibraryShowsError()
         {
             string xlsx = Temp(".xlsx");
             Program.MainForm.ExportToExcel(Library(), xlsx);
@@ -75,7 +75,7 @@ namespace Tests.BriviFen
         }
 
         [Fact]
-        public void J3_ImportRewritesLibraryWithEditsAndReportsCounts()
+        public void ImportRewritesLibraryWithEditsAndReportsCounts()
         {
             XDocument doc = RoundTrip(wb =>
             {
