@@ -397,8 +397,7 @@ namespace Bentley.OpenPlant.PS
                 // Now, GUID is immediately put on DgnECInstance
                 {
                     string instClass, id;
-                    Guid myID = Guid.NewGuid();
-                    id = myID.ToString();
+                    id = Guid.NewGuid().ToString();
 
                     instClass = ecInstance.ClassDefinition.Name;
                     // PLANT_AREA and DOCUMENT instances are neither modified nor queued for
